@@ -7,6 +7,7 @@ using Vector.ParameterServer;
 using Vector.CANoe.SystemVariables;
 using Vector.CANalyzer.TypeLibGenerator;
 using Vector.CANoe.TypeLibGenerator.Properties;
+using IValueTable = Vector.CANoe.SystemVariables.IValueTable;
 
 namespace Vector.CANoe.TypeLibGenerator
 {

@@ -6,7 +6,7 @@ using Vector.CANalyzer.TypeLibGenerator;
 using Vector.CANoe.SystemVariables;
 using Vector.CANoe.SystemVariables.Persistency;
 using System.Collections;
-using ParamAccess = Vector.ParameterServer.ParamServerAccess;
+using ParamAccess = Vector.CANoe.TypeLibGenerator.ParamServerAccess;
 
 namespace Vector.CANoe.TypeLibGenerator
 {

@@ -79,9 +79,9 @@ namespace Vector.CANoe.TypeLibGenerator
             {
                 // Databases are closed before the scope is deleted.
                 CloseAllDatabasesOfParameterScope(mParamScope);
-                // The static fields are not cleared here, so a later read of ParamScope returns
-                // the deleted scope.
+                // The scope is cleared, so a later read of ParamScope creates a new one.
                 ScopeManager.DeleteParameterScope(mParamScope);
+                mParamScope = null;
             }
         }
 
