@@ -35,7 +35,7 @@ namespace Vector.CANoe.TypeLibGenerator.Tests
     }
 
     [Fact]
-    public void MissingUnreadableAndInvalidDatabasesFail()
+    public void MissingUnreadableAndInvalidDatabasesFailAndCancelingEndsTheRun()
     {
       string output = InFolder("Params.dll");
       var missing = Assert.Throws<GeneratorException>(() => Generator.GenerateParamsTypeLibraries(new[] { InFolder("None.vparam") }, output));
@@ -54,6 +54,10 @@ namespace Vector.CANoe.TypeLibGenerator.Tests
         <parameter name='P' valueType='Integer' technicalType='Int32'><selector type='TypeInvalid' value='1'/></parameter></parameters>");
       Assert.Throws<GenerationParserException>(() => Generator.GenerateParamsTypeLibraries(new[] { invalidSelector }, output));
       Assert.Contains(Handler.Errors, e => e.Contains("'P'") && e.Contains("invalid"));
+
+      Handler.CancelOnReport = true;
+      Generator.ForceGeneration = true;
+      Assert.Equal(GenerationResult.Canceled, Generator.GenerateParamsTypeLibraries(new[] { InFolder("Vehicle.vparam") }, output));
     }
   }
 }

@@ -42,6 +42,7 @@ namespace Vector.CANalyzer.TypeLibGenerator
         .Select(file => (MetadataReference)MetadataReference.CreateFromFile(file)).ToArray());
 
     private readonly IMessageHandler mMessageHandler;
+    private bool mCanceled;
 
     public Generator(IMessageHandler messageHandler)
     {
@@ -98,19 +99,24 @@ namespace Vector.CANalyzer.TypeLibGenerator
       }
     }
 
-    /// <summary>Hands a report to the message handler; a report of 0 starts a run and clears the last run's errors.</summary>
+    /// <summary>Hands a report to the message handler; a report of 0 starts a run and clears the last run's errors and cancel.</summary>
     protected void InformOfProgress(ProgressEventArgs e)
     {
       if (e.Progress == 0)
+      {
         AppMessages.Instance.StartRun(mMessageHandler);
+        mCanceled = false;
+      }
       Report(e);
     }
 
+    /// <summary>A handler that cancels a report makes the next report throw.</summary>
     private void Report(ProgressEventArgs e)
     {
-      mMessageHandler?.OnProgress(e);
-      if (e.Cancel)
+      if (mCanceled)
         throw new GenerationCanceledException();
+      mMessageHandler?.OnProgress(e);
+      mCanceled = e.Cancel;
     }
 
     /// <summary>Progress of the current file, weighted by the number of files.</summary>

@@ -1,7 +1,6 @@
 // Stand-in for the parameter server module (Vector.ParameterServer): the databases and what they hold,
 // read from XML; the formats are laid out in the README.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
