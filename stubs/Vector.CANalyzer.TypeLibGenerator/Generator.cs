@@ -16,7 +16,7 @@ namespace Vector.CANalyzer.TypeLibGenerator
 {
   public static class GeneratorBase
   {
-    /// <summary>The id is kept beside the library, in "library.genid".</summary>
+    /// <summary>The id is kept beside the library, in "library.dll.genid".</summary>
     public static void WriteGenerationID(string outputFile, string generationId)
     {
       File.WriteAllText(outputFile + ".genid", generationId);

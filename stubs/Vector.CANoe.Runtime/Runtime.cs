@@ -24,11 +24,9 @@ namespace Vector.CANoe.Runtime
     protected RuntimeValue(string id, string name)
     {
       Id = id;
-      Name = name;
     }
 
     public string Id { get; }
-    public string Name { get; }
 
     protected abstract void DoInvalidateInstance();
 
@@ -61,9 +59,8 @@ namespace Vector.CANoe.Runtime
   {
     protected SystemVariableBase(string id, string name) : base(id, name) { }
 
-    public bool IsInStructUpdate { get; private set; }
-    protected void DoBeginStructUpdate() { IsInStructUpdate = true; }
-    protected void DoEndStructUpdate() { IsInStructUpdate = false; }
+    protected void DoBeginStructUpdate() { }
+    protected void DoEndStructUpdate() { }
   }
 
   public abstract class EnvironmentVariable : RuntimeValue
@@ -88,13 +85,11 @@ namespace Vector.CANoe.Runtime
     protected ParameterBase(string id, VariableType type, int listIndex, string selector)
     {
       Id = id;
-      Type = type;
       Index = listIndex;
       Selector = selector;
     }
 
     public string Id { get; }
-    public VariableType Type { get; }
     public int Index { get; }
     public string Selector { get; protected set; }
 
