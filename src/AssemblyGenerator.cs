@@ -261,15 +261,16 @@ namespace Vector.CANoe.TypeLibGenerator
 
       switch (valueType)
       {
-        // Only value types 3, 5, 6 and 7 are mapped. Any other value logs an error but leaves
-        // isrEVType null, so the .Name access below then throws.
+        // Only value types 3, 5, 6 and 7 are mapped. Any other value logs an error, gets no class and
+        // closes the namespace block that the caller opened for it.
         case 3: isrEVType = typeof(System.Int64); break;
         case 5: isrEVType = typeof(System.Double); break;
         case 6: isrEVType = typeof(System.String); break;
         case 7: isrEVType = typeof(System.Byte[]); isrEVTypeStr = "ByteArray"; break;
         default: string message = String.Format(Resources.WrongEnvVarValueType, valueType);
           AppMessages.Instance.AddError(message);
-          break;
+          assemblyWriter.WriteLine("}");
+          return;
       }
 
       if (String.IsNullOrEmpty(isrEVTypeStr))

@@ -467,8 +467,8 @@ namespace Vector.CANoe.TypeLibGenerator
             }
             // Undoes the append above, including the dot separator when the path was not empty, so
             // the shared builder returns to the parent's path. An unnamed namespace removes
-            // nothing, assuming Name is empty rather than null.
-            parentPath.Remove(origLength, nameSpace.Name.Length + ((origLength > 0) ? 1 : 0));
+            // nothing.
+            parentPath.Remove(origLength, parentPath.Length - origLength);
         }
 
         private static int CountVariables (INamespace nameSpace, int clientHandle)

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Vector.CANalyzer.TypeLibGenerator;
 using Xunit;
 
@@ -21,6 +22,20 @@ namespace Vector.CANoe.TypeLibGenerator.Tests
       Assert.Equal(typeof(byte[]), classes["RawFrame"].GetProperty("TypedValue").PropertyType);
       Assert.Equal(typeof(double), classes["BatteryVoltage"].GetProperty("TypedValue").PropertyType);
       Assert.Equal(GenerationResult.Failure, Generator.GenerateDatabaseTypeLibrary(database));
+    }
+
+    [Fact]
+    public void UnsupportedValueTypeIsReportedOnceAndGetsNoClass()
+    {
+      string file = Write("Odd.dbc", "EV_ Strange: 4 [0|1] \"\" 0 1 DUMMY_NODE_VECTOR0 Vector__XXX;\nEV_ Normal: 0 [0|1] \"\" 0 2 DUMMY_NODE_VECTOR0 Vector__XXX;\n");
+
+      var error = Assert.Throws<GenerationParserException>(() => Generator.GenerateDatabaseTypeLibrary(new DatabaseInformation { File = file }));
+
+      Assert.Equal(1, error.ErrorCount);
+      Assert.Single(Handler.Errors);
+      Assembly library = Load(InFolder("Odd.dll"));
+      Assert.NotNull(library.GetType("Odd.Normal"));
+      Assert.Null(library.GetType("Odd.Strange"));
     }
 
     [Fact]

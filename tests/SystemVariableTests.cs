@@ -62,6 +62,20 @@ namespace Vector.CANoe.TypeLibGenerator.Tests
     }
 
     [Fact]
+    public void UnnamedNamespaceAddsNothingToThePath()
+    {
+      string file = Write("Nested.vsysvar", @"<systemvariables><namespace name='Outer'>
+        <namespace name=''><variable name='B' type='int'/></namespace><variable name='A' type='int'/>
+        </namespace></systemvariables>");
+
+      Assert.True(Generator.GenerateSVTypeLibraries(new[] { file }));
+
+      Assembly library = Load(InFolder("Nested.dll"));
+      Assert.Equal("sysVar://Outer::B", IdOf(library.GetType("Outer.B")));
+      Assert.Equal("sysVar://Outer::A", IdOf(library.GetType("Outer.A")));
+    }
+
+    [Fact]
     public void ValueTablesDropRepeatedAndUnusableNamesAndMaskKeywords()
     {
       string file = Write("Rules.vsysvar", @"<systemvariables><namespace name='N'>
