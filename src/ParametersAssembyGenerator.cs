@@ -227,10 +227,9 @@ namespace Vector.CANoe.TypeLibGenerator
             // variable's value type.
             GenerateValueTable(new WrappedType(typeof(Int32)), param.ValueTable);
 
-            List<string> constructorInitCode = new List<string>();
             // Passes the VariableType as variableType, so it is written directly after the id in
             // the base call, with no extra base parameters.
-            CreateParameterConstructor(className, "", param.FullyQualifiedName, null, "global::Vector.CANoe.Runtime.VariableType." + varType, constructorInitCode);
+            CreateParameterConstructor(className, "", param.FullyQualifiedName, null, "global::Vector.CANoe.Runtime.VariableType." + varType, new List<string>());
             Generator.CreateSingletonMechanism(className, AccessorEnum.Public_);
             CreateAddressAccess(ParamDbParamType.ControlVariable, param.FullyQualifiedName);
 
@@ -256,21 +255,19 @@ namespace Vector.CANoe.TypeLibGenerator
 
             bool isFixedDefaultSelectorUsedForParams = param.ParameterLists.Count > 0 && (param.ParameterLists[0].HasFixedDefaultSelector || param.ParameterLists[0].IsDependentOnControlVariable);
 
-            List<string> selectorAccessInitCode = new List<string>();
             Generator.CreateSingletonMechanism(className, AccessorEnum.Public_);
 
-            List<string> constructorInitCode = new List<string>();
             // A parameterless constructor that passes only the id to ParameterStructListBase.
             CreateParameterConstructor(className, "", param.FullyQualifiedName, null, null, new List<string>());
 
-            List<string> constructorInitCode2 = new List<string>();
-            CreateParameterConstructor(className, "System.Int32 listIndex", param.FullyQualifiedName, "listIndex", null, constructorInitCode2);
+            List<string> constructorInitCode = new List<string>();
+            CreateParameterConstructor(className, "System.Int32 listIndex", param.FullyQualifiedName, "listIndex", null, constructorInitCode);
 
             if (areSelectorsUsedForParams)
             {
-              // Reuses constructorInitCode2, which nothing has added to, so both index
+              // Reuses constructorInitCode, which nothing has added to, so both index
               // constructors get empty bodies.
-              CreateParameterConstructor(className, "System.Int32 listIndex, string selector", param.FullyQualifiedName, "listIndex, selector", null, constructorInitCode2);
+              CreateParameterConstructor(className, "System.Int32 listIndex, string selector", param.FullyQualifiedName, "listIndex, selector", null, constructorInitCode);
             }
 
             if (param.ParameterLists.Count > 0)
@@ -372,17 +369,16 @@ namespace Vector.CANoe.TypeLibGenerator
                 if (selectorType == null) AppMessages.Instance.AddError(string.Format(Resources.SelectorNotDefinedOrInvalid, param.FullyQualifiedName));
               }
 
-              List<string> constructorInitCode = new List<string>();
               CreateParameterConstructor(className, "", param.FullyQualifiedName, null, null, new List<string>());
 
               // optional:
               if (areSelectorsUsedForParams && (selectorType != null))
               {
-                List<string> constructorInitCode2 = new List<string>();
-                constructorInitCode2.Add("Selector = selector.ToString();");
+                List<string> constructorInitCode = new List<string>();
+                constructorInitCode.Add("Selector = selector.ToString();");
                 // The selector constructor passes the literal "null" as an extra base argument and
                 // then stores the selector as its string in Selector.
-                CreateParameterConstructor(className, selectorType.FullName + " selector", param.FullyQualifiedName, "null", null, constructorInitCode2);
+                CreateParameterConstructor(className, selectorType.FullName + " selector", param.FullyQualifiedName, "null", null, constructorInitCode);
               }
 
               Generator.CreateSingletonMechanism(className, AccessorEnum.Public_);
@@ -444,15 +440,13 @@ namespace Vector.CANoe.TypeLibGenerator
             // first constructor ////////////////////////////////////////////////////////////
             if (areSelectorsUsedForParams)
             {
-              List<string> constructorInitCode_2 = new List<string>();
               // The string-selector constructor is always emitted when selectors exist. The typed
               // Int32 overload below converts the selector with ToString.
-              CreateParameterConstructor(className, "string selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", selector", null, constructorInitCode_2);
+              CreateParameterConstructor(className, "string selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", selector", null, new List<string>());
 
               if (selectorType == typeof(Int32))
               {
-                List<string> constructorInitCode_3 = new List<string>();
-                CreateParameterConstructor(className, selectorType + " selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", selector.ToString()", null, constructorInitCode_3);
+                CreateParameterConstructor(className, selectorType + " selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", selector.ToString()", null, new List<string>());
               }
             }
 
@@ -462,13 +456,11 @@ namespace Vector.CANoe.TypeLibGenerator
             // argument.
             if (!areSelectorsUsedForParams || param.IsDependentOnControlVariable || param.HasFixedDefaultSelector)
             {
-              List<string> constructorInitCode_1 = new List<string>();
-              CreateParameterConstructor(className, "", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", null", null, constructorInitCode_1);
+              CreateParameterConstructor(className, "", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", null", null, new List<string>());
             }
             else
             {
-              List<string> constructorInitCode_1 = new List<string>();
-              CreateParameterConstructor(className, "", param.FullyQualifiedName, null, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType, constructorInitCode_1);
+              CreateParameterConstructor(className, "", param.FullyQualifiedName, null, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType, new List<string>());
             }
 
             Generator.CreateSingletonMechanism(className, AccessorEnum.Public_);
@@ -515,8 +507,7 @@ namespace Vector.CANoe.TypeLibGenerator
         /// </summary>
         public void GenerateParameterScalarListBase(IParameterList param, bool isTopLevelClass = true)        
         {
-          string className = "";
-          className += param.Name ;
+          string className = param.Name;
           if (!isTopLevelClass) className += "_Type";
 
           if (isTopLevelClass && !WriteInitNamespace(param.Namespace, ParamDbType.Parameter)) return;
@@ -538,25 +529,21 @@ namespace Vector.CANoe.TypeLibGenerator
 
             GenerateValueTable(varDef.ValType, param.ValueTable);
 
-            List<string> constructorInitCode = new List<string>();
             CreateParameterConstructor(className, "", param.FullyQualifiedName, null, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType, new List<string>());
 
             if (areSelectorsUsedForParams)
             {
-              List<string> constructorInitCode2 = new List<string>();
               // The list-index constructors pass VariableType, listIndex and the selector as base
               // arguments, in that order.
               CreateParameterConstructor(className, "System.Int32 listIndex, string selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", listIndex, selector", null, new List<string>());
 
               if (selectorType == typeof(Int32))
               {
-                List<string> constructorInitCode3 = new List<string>();
                 CreateParameterConstructor(className, "System.Int32 listIndex, " + selectorType + " selector", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", listIndex, selector.ToString()", null, new List<string>());
               }
             }
             if (!areSelectorsUsedForParams || param.IsDependentOnControlVariable || param.HasFixedDefaultSelector)
             {
-              List<string> constructorInitCode4 = new List<string>();
               CreateParameterConstructor(className, "System.Int32 listIndex", param.FullyQualifiedName, "global::Vector.CANoe.Runtime.VariableType." + varDef.VarType + ", listIndex, null", null, new List<string>());
             }
 
@@ -619,7 +606,7 @@ namespace Vector.CANoe.TypeLibGenerator
         {
           // Example: a Parameter named "A::B" gives the id "Par/A::B". An unlisted paramType gives
           // an empty prefix, as in "/A::B".
-          string id = string.Format("{0}/{1}", GetParamTypeAddressString(paramType), fullName); ;
+          string id = string.Format("{0}/{1}", GetParamTypeAddressString(paramType), fullName);
 
           assemblyWriter.WriteLine("    /// <summary>");
           assemblyWriter.WriteLine("    /// Use this property within the attributes 'Values' or 'Range' to identify a parameter.");
@@ -638,15 +625,14 @@ namespace Vector.CANoe.TypeLibGenerator
           string fullName = GetRootNamespace(ParamDbType.Parameter) + ".";
 
           string ns = paramNamespace.Replace("::", ".");
-          string cl = subClassName;
 
           if (ns.Length > 0)
           {
             fullName += ns + ".";
           }
-          if (cl.Length > 0)
+          if (subClassName.Length > 0)
           {
-            fullName += cl + ".";
+            fullName += subClassName + ".";
           }
           fullName += memberName;
 
