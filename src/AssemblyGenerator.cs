@@ -206,8 +206,7 @@ namespace Vector.CANoe.TypeLibGenerator
       if ((variable.DataType == SVDataType.svStructType) || (variable.DataType == SVDataType.svGenericArrayType))
         CreateStructUpdateMethods();
 
-      bool isReadOnly = variable.ReadOnly;
-      CreateValueProperty(isrSVTypeStr, isrSVType, isReadOnly);
+      CreateValueProperty(isrSVTypeStr, isrSVType, variable.ReadOnly);
 
       // Value table:
       IValueTable sVValueTable = null;
@@ -267,8 +266,7 @@ namespace Vector.CANoe.TypeLibGenerator
         case 5: isrEVType = typeof(System.Double); break;
         case 6: isrEVType = typeof(System.String); break;
         case 7: isrEVType = typeof(System.Byte[]); isrEVTypeStr = "ByteArray"; break;
-        default: string message = String.Format(Resources.WrongEnvVarValueType, valueType);
-          AppMessages.Instance.AddError(message);
+        default: AppMessages.Instance.AddError(String.Format(Resources.WrongEnvVarValueType, valueType));
           assemblyWriter.WriteLine("}");
           return;
       }

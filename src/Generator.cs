@@ -376,11 +376,11 @@ namespace Vector.CANoe.TypeLibGenerator
             return new AssemblyGenerator(outputFile, dotnetVersion);
         }
 
-        private void GenerateParamTypes<T_SET, T_CONT>(T_SET paramContainer, uint TCount, string progressText, AssemblyGenerator generator) where T_SET : IEnumerable
+        private void GenerateParamTypes<T_SET, T_CONT>(T_SET paramContainer, uint count, string progressText, AssemblyGenerator generator) where T_SET : IEnumerable
         {
-            // Same 3/4 scaling as for system variables. TCount is unsigned, so 0 gives an infinite
+            // Same 3/4 scaling as for system variables. count is unsigned, so 0 gives an infinite
             // step instead of a division error. For 20 entries each step is 3.75.
-            mSingleProgressStep = ((1.0f / TCount) * 100.0f) * 3.0f / 4.0f;
+            mSingleProgressStep = ((1.0f / count) * 100.0f) * 3.0f / 4.0f;
             // Progress restarts for each of the five parameter kinds, so each kind runs from 0 to
             // about 75.
             mProgress = 0.0f;
